@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.InteropServices;
 
 public class MP3Encoder : IDisposable
 {
@@ -8,6 +9,29 @@ public class MP3Encoder : IDisposable
     private string m_DestinationSeekFile;
     private string m_Platform;
     private float m_PostEncodeHeadroom;
+
+    private const string LAME = "libmp3lame.so.0";
+    [DllImport(LAME)] private static extern nint lame_init();
+    [DllImport(LAME)] private static extern int lame_set_num_channels(nint gfp, int value);
+    [DllImport(LAME)] private static extern int lame_set_in_samplerate(nint gfp, int value);
+    [DllImport(LAME)] private static extern int lame_set_decode_on_the_fly(nint gfp, int value);
+    [DllImport(LAME)] private static extern int lame_set_bWriteVbrTag(nint gfp, int value);
+    [DllImport(LAME)] private static extern int lame_init_params(nint gfp);
+    [DllImport(LAME)] unsafe private static extern int lame_encode_buffer(nint gfp, short* left, short* right, int numSamples, byte* mp3Buffer, int mp3BufferSize);
+    [DllImport(LAME)] unsafe private static extern int lame_encode_flush(nint gfp, byte* mp3Buffer, int mp3BufferSize);
+    [DllImport(LAME)] private static extern int lame_get_framesize(nint gfp);
+    [DllImport(LAME)] private static extern int lame_get_brate(nint gfp);
+    [DllImport(LAME)] private static extern int lame_get_out_samplerate(nint gfp);
+    [DllImport(LAME)] private static extern float lame_get_PeakSample(nint gfp);
+    [DllImport(LAME)] private static extern int lame_close(nint gfp);
+
+    unsafe public MP3Encoder(audWaveData* waveData, string destinationMP3File, string destinationSeekFile, string platform)
+    {
+        m_WaveData = waveData;
+        m_DestinationMP3File = destinationMP3File;
+        m_DestinationSeekFile = destinationSeekFile;
+        m_Platform = platform;
+    }
 
     unsafe private void dt()
     {
@@ -19,6 +43,39 @@ public class MP3Encoder : IDisposable
     public float GetPostEncodeHeadroom()
     {
         return this.m_PostEncodeHeadroom;
+    }
+
+    unsafe public void Encode()
+    {
+        nint gfp = lame_init();
+        lame_set_num_channels(gfp, 1);
+        lame_set_in_samplerate(gfp, (int)m_WaveData->sampleRate);
+        // Makes lame_get_PeakSample the decoded output's peak.
+        lame_set_decode_on_the_fly(gfp, 1);
+        lame_set_bWriteVbrTag(gfp, 0);
+        lame_init_params(gfp);
+
+        int bufferSize = (int)(m_WaveData->numSamples * 5 / 4 + 7200);
+        uint samplesPerFrame = (uint)lame_get_framesize(gfp);
+        // Each frame's size at constant bit rate, one byte more where padded.
+        int frameBytes = (int)samplesPerFrame * 125 * lame_get_brate(gfp) / lame_get_out_samplerate(gfp);
+        byte[] mp3Data = new byte[bufferSize];
+        ushort[] seekTable = new ushort[bufferSize / frameBytes + 1];
+        fixed (byte* mp3 = mp3Data)
+        fixed (ushort* seek = seekTable)
+        {
+            int length = lame_encode_buffer(gfp, m_WaveData->pData, m_WaveData->pData, (int)m_WaveData->numSamples, mp3, bufferSize);
+            length += lame_encode_flush(gfp, mp3 + length, bufferSize - length);
+            m_PostEncodeHeadroom = (float)(20 * Math.Log10(32768 / lame_get_PeakSample(gfp)));
+            lame_close(gfp);
+
+            uint numFrames = 0;
+            for (int offset = 0; offset < length; offset += seek[numFrames++])
+            {
+                seek[numFrames] = (ushort)(frameBytes + ((mp3[offset + 2] >> 1) & 1));
+            }
+            SerialiseData(mp3, (uint)length, seek, numFrames, samplesPerFrame);
+        }
     }
 
     unsafe private void SerialiseData(void* waveSampleDataOut, uint waveSampleDataOutLengthBytes, ushort* trimmedSeekTable, uint numFrames, uint samplesPerFrame)
