@@ -138,10 +138,11 @@ public class MP3Encoder : IDisposable
     #region IDisposable Members
     unsafe protected virtual void Dispose([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool t)
     {
-        if (t)
+        if (t && m_WaveData != null)
         {
             NativeModule.delete(m_WaveData->pData);
             NativeModule.delete(m_WaveData);
+            m_WaveData = null;
         }
     }
     public void Dispose()

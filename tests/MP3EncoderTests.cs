@@ -28,6 +28,7 @@ public class MP3EncoderTests
         {
             encoder.Encode();
             Assert.InRange(encoder.GetPostEncodeHeadroom(), 5.5f, 6.5f);
+            encoder.Dispose();
         }
 
         byte[] mp3 = File.ReadAllBytes("t.mp3");
