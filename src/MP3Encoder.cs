@@ -85,14 +85,14 @@ public class MP3Encoder : IDisposable
         // FileMode.Create truncates an existing file, and a zero-length buffer still leaves an
         // empty file.
         FileStream destMp3FileStream = new FileStream(m_DestinationMP3File, FileMode.Create);
-        BinaryWriter destMp3BinaryWriter = new BinaryWriter((Stream)destMp3FileStream);
+        BinaryWriter destMp3BinaryWriter = new BinaryWriter(destMp3FileStream);
 
         i = 0;
         if (i < waveSampleDataOutLengthBytes)
         {
             do
             {
-                destMp3BinaryWriter.Write((byte)((byte*)waveSampleDataOut)[i]);
+                destMp3BinaryWriter.Write(((byte*)waveSampleDataOut)[i]);
                 i++;
             }
             while (i < waveSampleDataOutLengthBytes);
@@ -102,7 +102,7 @@ public class MP3Encoder : IDisposable
         destMp3FileStream.Close();
 
         FileStream destSeekTableFileStream = new FileStream(m_DestinationSeekFile, FileMode.Create);
-        BinaryWriter destSeekTableBinaryWriter = new BinaryWriter((Stream)destSeekTableFileStream);
+        BinaryWriter destSeekTableBinaryWriter = new BinaryWriter(destSeekTableFileStream);
 
         i = 0;
         if (i < numFrames)
@@ -111,7 +111,7 @@ public class MP3Encoder : IDisposable
             {
                 // One ushort per frame in the platform's byte order, so the file is 2 * numFrames
                 // bytes.
-                destSeekTableBinaryWriter.Write(audAssetBuilderCommon.PlatformSpecific.FixEndian(((ushort*)trimmedSeekTable)[i], m_Platform));
+                destSeekTableBinaryWriter.Write(audAssetBuilderCommon.PlatformSpecific.FixEndian(trimmedSeekTable[i], m_Platform));
                 i++;
             }
             while (i < numFrames);
@@ -125,7 +125,7 @@ public class MP3Encoder : IDisposable
         // any case, the path only changes case, and on a case-insensitive file system this
         // overwrites the seek table.
         FileStream destSeekMetadataFileStream = new FileStream(m_DestinationSeekFile.ToUpper().Replace("SEEKTABLE", "METADATA"), FileMode.Create);
-        BinaryWriter destSeekMetadataBinaryWriter = new BinaryWriter((Stream)destSeekMetadataFileStream);
+        BinaryWriter destSeekMetadataBinaryWriter = new BinaryWriter(destSeekMetadataFileStream);
 
         // Two uints in this order, 8 bytes in all: frame count, then samples per frame.
         destSeekMetadataBinaryWriter.Write(audAssetBuilderCommon.PlatformSpecific.FixEndian(numFrames, m_Platform));
