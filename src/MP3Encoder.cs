@@ -136,9 +136,9 @@ public class MP3Encoder : IDisposable
     }
 
     #region IDisposable Members
-    unsafe protected virtual void Dispose([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool t)
+    unsafe protected virtual void Dispose(bool disposing)
     {
-        if (t && m_WaveData != null)
+        if (disposing && m_WaveData != null)
         {
             NativeModule.delete(m_WaveData->pData);
             NativeModule.delete(m_WaveData);
