@@ -33,7 +33,7 @@ public class MP3Encoder : IDisposable
         m_Platform = platform;
     }
 
-    unsafe private void dt()
+    unsafe private void FreeWaveData()
     {
         // pData must be freed before the struct that holds it.
         NativeModule.delete(m_WaveData->pData);
